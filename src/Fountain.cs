@@ -24,7 +24,7 @@ internal static class Fountain
     const float Height = 3000f;
     const float BowlPerRadius = 1.5f;  // bowl height over radius
     const float Rise = 1.2f;           // climb rate
-    const float WhiteFor = 3.2f;
+    internal const float WhiteFor = 3.2f;
     const float FadeIn = 1.6f;
     const float Widen = 3f;
     const float FallbackRadius = 4.5f;

@@ -776,12 +776,20 @@ static class Props
             hopVia = new[] { SethBack, SusieBack },
             hopBeat = 0.41379312f
         };
+        public static readonly Prop Knife = new Prop     // in the right hand, which Fountain.Burst stabs the ground with
+        {
+            asset = "KrisKnife",
+            material = "VertexColorOutline",
+            outline = new Color(0.2f, 0.04f, 0.08f),
+            lengthPerHeight = 0.2f,
+            pitch = 60f
+        };
         /// <summary>
         /// Load only resolves meshes for props listed here.
         /// </summary>
         private static readonly Prop[] all =
         {
-            Sword, Cape, Staff, Hammer, Chair, Flame, Glass, KrisSword, Susie, Ralsei, Aqua, SethBack, SusieBack, AquaHops,
+            Sword, Cape, Staff, Hammer, Chair, Flame, Glass, KrisSword, Susie, Ralsei, Aqua, SethBack, SusieBack, AquaHops, Knife,
         };
         /// <summary>
         /// LandedOn scans only these for hoppers.
