@@ -58,6 +58,12 @@ namespace RoR2
     {
         public Transform modelTransform;
         public bool autoUpdateModelTransform = true;
+
+        // Keeps the model on the body, before the late work that poses it.
+        void LateUpdate()
+        {
+            if (autoUpdateModelTransform && modelTransform) modelTransform.SetPositionAndRotation(transform.position, transform.rotation);
+        }
     }
 
     public class CharacterDirection : MonoBehaviour
