@@ -22,24 +22,30 @@ internal static class Silhouette
         rim = Color.white, fill = Color.black, fillAlpha = 1f,
     };
 
-    // Each dancer whose fountain burst, when, and its renderers with their own materials
-    static readonly Dictionary<BoneMapper, (float began, (Renderer r, Material own)[] kept)> dark = new Dictionary<BoneMapper, (float, (Renderer, Material)[])>();
+    sealed class Dark
+    {
+        public float began;
+        public (Renderer r, Material own)[] kept;   // the model's renderers and their own materials
+    }
+
+    static readonly Dictionary<BoneMapper, Dark> dark = new Dictionary<BoneMapper, Dark>();
     static readonly List<BoneMapper> gone = new List<BoneMapper>();
 
     public static void Start(BoneMapper m)
     {
         if (!enabled.Value || !material || !m) return;
         // A second burst restarts the time but keeps the materials saved the first time.
-        dark[m] = (Time.time, dark.TryGetValue(m, out var d) ? d.kept : null);
+        if (!dark.TryGetValue(m, out Dark d)) dark[m] = d = new Dark();
+        d.began = Time.time;
     }
 
     public static void Update()
     {
-        // Over once the column stops being white, or the dancer stopped before then.
-        foreach (var kv in dark)
-            if (!enabled.Value || !material || !kv.Key || Time.time - kv.Value.began >= Fountain.WhiteFor
-                || DeltaruneEmotesPlugin.ClipTime(kv.Key) < Fountain.BurstAt)
-                gone.Add(kv.Key);
+        // Over once the column stops being white, or when the dancer stopped before then.
+        foreach (var (m, d) in dark)
+            if (!enabled.Value || !material || !m || Time.time - d.began >= Fountain.WhiteFor
+                || DeltaruneEmotesPlugin.ClipTime(m) < Fountain.BurstAt)
+                gone.Add(m);
         foreach (var m in gone)
         {
             if (dark[m].kept != null)
@@ -49,19 +55,13 @@ internal static class Silhouette
         }
         gone.Clear();
 
-        foreach (var m in new List<BoneMapper>(dark.Keys))
+        foreach (var (m, d) in dark)
         {
-            var (began, kept) = dark[m];
             var model = m.mapperBody && m.mapperBody.modelLocator && m.mapperBody.modelLocator.modelTransform
                 ? m.mapperBody.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
             if (!model) continue;
-            if (kept == null)
-            {
-                kept = new (Renderer, Material)[model.baseRendererInfos.Length];
-                for (var i = 0; i < kept.Length; i++) kept[i] = (model.baseRendererInfos[i].renderer, model.baseRendererInfos[i].renderer ? model.baseRendererInfos[i].renderer.sharedMaterial : null);
-                dark[m] = (began, kept);
-            }
-            foreach (var (r, _) in kept)
+            d.kept ??= System.Array.ConvertAll(model.baseRendererInfos, i => (i.renderer, i.renderer ? i.renderer.sharedMaterial : null));
+            foreach (var (r, _) in d.kept)
                 if (r) r.sharedMaterial = material;
         }
     }

@@ -103,13 +103,12 @@ namespace BepInEx.Configuration
     {
         T value;
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
         public event EventHandler SettingChanged;
 
         internal ConfigEntry(T defaultValue, ConfigDescription description)
         {
             Description = description;
-            DefaultValue = value = Clamp(defaultValue);
+            value = Clamp(defaultValue);
         }
 
         public T Value

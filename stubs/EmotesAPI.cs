@@ -23,18 +23,16 @@ namespace EmotesAPI
         // Seconds each synced clip has played, one slot a clip
         public static List<float> syncTimer = new List<float>();
         public AnimationClip[] clip;
-        public bool looping, syncronizeAnimation, visible;
+        public bool looping, syncronizeAnimation;
         public int syncPos;
-        internal bool stopOnMove, stopOnAttack, dimAudioWhenClose;
+        internal bool stopOnMove, dimAudioWhenClose;
 
         internal CustomAnimationClip(AnimationClipParams p)
         {
             clip = p.animationClip;
             looping = p.looping;
             syncronizeAnimation = p.syncAnim;
-            visible = p.visible;
             stopOnMove = p.stopWhenMove;
-            stopOnAttack = p.stopWhenAttack;
             dimAudioWhenClose = p.dimWhenClose;
             syncPos = syncTimer.Count;
             syncTimer.Add(0f);

@@ -87,7 +87,6 @@ namespace RoR2
         public struct RendererInfo
         {
             public Renderer renderer;
-            public Material defaultMaterial;
         }
 
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
@@ -244,7 +243,7 @@ namespace RoR2
             skin.sharedMesh.bindposes = System.Array.ConvertAll(skin.bones, b => b.localToWorldMatrix.inverse * skin.transform.localToWorldMatrix);
             skin.sharedMaterial = new Material(bodyName + "Skin");
             var cm = model.AddComponent<CharacterModel>();
-            cm.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = skin, defaultMaterial = skin.sharedMaterial } };
+            cm.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = skin } };
 
             BoneMapper.Rig(body, bones);
             if (local) LocalUserManager.GetFirstLocalUser().cachedBody = body;

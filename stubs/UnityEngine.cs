@@ -80,12 +80,6 @@ namespace UnityEngine
             return new Quaternion(a.x * s, a.y * s, a.z * s, MathF.Cos(half));
         }
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            var d = Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w);
-            return 2f * MathF.Acos(Math.Min(1f, d)) * Mathf.Rad2Deg;
-        }
-
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
             var f = from.normalized; var t = to.normalized;
@@ -149,7 +143,6 @@ namespace UnityEngine
 
         Matrix4x4(float[] m) { this.m = m; }
         float this[int r, int c] => m == null ? (r == c ? 1 : 0) : m[r * 4 + c];
-        public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -420,8 +413,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public Matrix4x4 localToWorldMatrix => parent ? parent.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl) : Matrix4x4.TRS(localPos, localRot, localScl);
         public Vector3 position
@@ -437,7 +428,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parent ? Vector3.Scale(parent.lossyScale, localScl) : localScl;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => localToWorldMatrix.inverse.MultiplyPoint3x4(p);
@@ -466,15 +456,12 @@ namespace UnityEngine
             Walk(this);
             return list.ToArray();
         }
-
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
     }
 
     public static class Time
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     // The engine's frame, for the host: Update of every active behaviour, the animators, then
@@ -485,7 +472,6 @@ namespace UnityEngine
         {
             Time.deltaTime = seconds;
             Time.time += seconds;
-            Time.frameCount++;
             Broadcast("Update");
             foreach (var a in Behaviours().OfType<Animator>()) a.Advance(seconds);
             Broadcast("LateUpdate");
@@ -520,7 +506,6 @@ namespace UnityEngine
         public int[] triangles = new int[0];
         public bool isReadable => true;
         public Bounds bounds { get => box; set => box = value; }
-        public int vertexCount => verts.Count;
 
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(verts); }
         public void SetVertices(List<Vector3> v) { verts.Clear(); verts.AddRange(v); box = Bounds.Around(verts); }
@@ -544,7 +529,6 @@ namespace UnityEngine
         public Material(string name) { this.name = name; }
         public Material(Material source) { name = source.name; foreach (var kv in source.values) values[kv.Key] = kv.Value; }
         public void SetFloat(string n, float v) => values[Shader.PropertyToID(n)] = v;
-        public float GetFloat(string n) => values.TryGetValue(Shader.PropertyToID(n), out var v) ? (float)v : 0f;
     }
 
     public class MaterialPropertyBlock
@@ -553,7 +537,6 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => values[id] = v;
         public void SetColor(int id, Color c) => values[id] = c;
         public float GetFloat(int id) => values.TryGetValue(id, out var v) ? (float)v : 0f;
-        public Color GetColor(int id) => values.TryGetValue(id, out var v) ? (Color)v : default;
         public void Clear() => values.Clear();
     }
 
@@ -620,8 +603,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
-        public Collider collider;
     }
 
     public static class Physics
@@ -650,7 +631,7 @@ namespace UnityEngine
                     near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
                     miss = near > far;
                 }
-                if (!miss && near < best) { best = near; hit = new RaycastHit { point = origin + d * near, distance = near, collider = c }; }
+                if (!miss && near < best) { best = near; hit = new RaycastHit { point = origin + d * near }; }
             }
             return best <= maxDistance;
         }
