@@ -314,9 +314,6 @@ namespace UnityEngine
         public int layer;
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; }
-        public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -327,6 +324,8 @@ namespace UnityEngine
         }
 
         public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
+        // The scene's objects that are active, leaving out the bundle's assets.
+        internal static IEnumerable<GameObject> Active => live.Where(g => !g.asset && g.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -399,6 +398,11 @@ namespace UnityEngine
                 m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             return found[(type, name)] = m;
         }
+
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+
+        internal static int Order(Type type) =>
+            orders.TryGetValue(type, out var o) ? o : orders[type] = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
         internal static void Send(Component c, string name) => Find(c.GetType(), name)?.Invoke(c, null);
     }
@@ -483,12 +487,11 @@ namespace UnityEngine
             for (int i = 0, n = (int)MathF.Round(seconds * fps); i < n; i++) Step(1f / fps);
         }
 
-        static List<Behaviour> Behaviours() => GameObject.live.Where(g => !g.asset && g.activeInHierarchy)
-            .SelectMany(g => g.components.OfType<Behaviour>()).Where(b => b.enabled).ToList();
+        static List<Behaviour> Behaviours() => GameObject.Active.SelectMany(g => g.components.OfType<Behaviour>()).Where(b => b.enabled).ToList();
 
         static void Broadcast(string message)
         {
-            var order = Behaviours().OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
+            var order = Behaviours().OrderBy(b => Messages.Order(b.GetType())).ToList();
             foreach (var b in order)
             {
                 var m = Messages.Find(b.GetType(), message);
@@ -616,7 +619,7 @@ namespace UnityEngine
             hit = default;
             var d = direction.normalized;
             float best = float.PositiveInfinity;
-            foreach (var c in GameObject.live.Where(g => !g.asset && g.activeInHierarchy && (layerMask & (1 << g.layer)) != 0).SelectMany(g => g.components.OfType<Collider>()).ToList())
+            foreach (var c in GameObject.Active.Where(g => (layerMask & (1 << g.layer)) != 0).SelectMany(g => g.components.OfType<Collider>()).ToList())
             {
                 if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
                 Bounds b = c.bounds;
@@ -639,7 +642,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => GameObject.live.Where(g => !g.asset && g.activeInHierarchy).SelectMany(g => g.components.OfType<Camera>()).FirstOrDefault(c => c.enabled);
+        public static Camera main => GameObject.Active.SelectMany(g => g.components.OfType<Camera>()).FirstOrDefault(c => c.enabled);
     }
 
     public static class Random
