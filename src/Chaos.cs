@@ -118,8 +118,8 @@ namespace DeltaruneEmotes
 
                 model.transform.position = placed + lift;
 
-                // The visit index lets marked limit bursts to one per visit.
-                var cycle = (int)(phase * t.visits);
+                // The visit index, counted across loops, lets marked limit bursts to one per visit.
+                var cycle = (int)(m.a2.GetCurrentAnimatorStateInfo(0).normalizedTime * t.visits);
 
                 // One ghost per visit, halfway between where the dancer was seen last
                 // visit and where he is seen now.

@@ -124,7 +124,8 @@ namespace DeltaruneEmotes
 
             try
             {
-                while (!quit)
+                // A thread that outlived Stop's join ends once Start has replaced it.
+                while (!quit && thread == Thread.CurrentThread)
                 {
                     // One buffer's playtime is the upper bound on how late a fade
                     // can start, so never sleep much longer than that period.
@@ -188,13 +189,14 @@ namespace DeltaruneEmotes
                     if (track != song) audible = false;
 
                     // One-shot clips start again from frame zero on every replay.
-                    if (track != null && track.oneShot && (seen != Restart || (!audible && left_ <= 0f)))
+                    int restart = Restart;
+                    if (track != null && track.oneShot && (seen != restart || (!audible && left_ <= 0f)))
                     {
                         at = 0;
                         left.Reset(track.leftStart);
                         right.Reset(track.rightStart);
                     }
-                    seen = Restart;
+                    seen = restart;
 
                     if (Paused != paused)
                     {

@@ -174,7 +174,8 @@ internal static class MusicPlayer
             Single presence = 0, fromLeft = 0, fromRight = 0;
             try
             {
-                while (!quit)
+                // A thread that outlived Stop's join ends once Start has replaced it.
+                while (!quit && thread == Thread.CurrentThread)
                 {
                     // The device signals this event whenever a buffer finishes. The 20 ms timeout
                     // still polls for changes to Wanted, Song or Paused.
@@ -206,9 +207,10 @@ internal static class MusicPlayer
                     // Until the switch happens, treat the old track as unwanted so it fades to
                     // silence first.
                     if (!ReferenceEquals(song2, song)) wanted = false;
+                    var restart = Restart;
                     if (song2 != null && song2.oneShot)
-                        if (seen != Restart || (!wanted && presence <= 0)) { position = 0; left.Reset(song2.leftStart); right.Reset(song2.rightStart); }
-                    seen = Restart;
+                        if (seen != restart || (!wanted && presence <= 0)) { position = 0; left.Reset(song2.leftStart); right.Reset(song2.rightStart); }
+                    seen = restart;
 
                     if (Paused != paused)
                     {

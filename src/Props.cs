@@ -567,7 +567,7 @@ static class Props
         {
             return null;
         }
-        Vector3 place = hips + Vector3.up * (SeatBelowHips * size);
+        Vector3 place = hips + Vector3.down * (SeatBelowHips * size);
         if (chest)
         {
             // Moves the seat along facing to just behind the chest. Without a chest bone it stays

@@ -60,7 +60,7 @@ public class EffectsTests : PluginTest
         Assert.Empty(Made("BlackKnife"));
         var hips = (ModelBone(body, HumanBodyBones.LeftUpperLeg).position + ModelBone(body, HumanBodyBones.RightUpperLeg).position) / 2;
         var chair = Assert.Single(Made("QueenChair")).transform.position;
-        Assert.InRange(chair.y - hips.y, 0f, 0.2f);
+        Assert.InRange(chair.y - hips.y, -0.2f, 0f);
         Assert.InRange(chair.z - hips.z, -0.3f, 0f);
         Assert.Single(Made("QueenGlass"));
 
